@@ -6,7 +6,7 @@ class Entry { public string path { get; set; } public long size { get; set; } pu
 
 sealed class Setup
 {
-    const string Origin="https://setup-mirror.example/kurulum/v1/";
+    static readonly string Origin=Environment.GetEnvironmentVariable("SETUP_ORIGIN")??"https://setup-mirror.example/kurulum/v1/";
     const string Marker="OLD WORLD installer v1";
     readonly string root;
     readonly string desktop;
