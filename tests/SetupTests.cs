@@ -31,6 +31,9 @@ public class SetupTests
         Assert.Throws<NotImplementedException>(() =>
             new Setup(folder, Path.GetTempPath(), progress ?? delegate { }, CancellationToken.None).Run());
 
+    static string Refusal(string folder) =>
+        Assert.Throws<IOException>(() => new Setup(folder, Path.GetTempPath(), delegate { }, CancellationToken.None).Run()).Message;
+
     static void AssertInstalled(string folder)
     {
         foreach (var entry in index.files)
@@ -72,19 +75,16 @@ public class SetupTests
         string foreign = NewFolder();
         Directory.CreateDirectory(foreign);
         File.WriteAllText(Path.Combine(foreign, "notes.txt"), "x");
-        Assert.Equal("Kurulum için boş bir OLD WORLD klasörü seç.",
-            Assert.Throws<IOException>(() => new Setup(foreign, Path.GetTempPath(), delegate { }, CancellationToken.None).Run()).Message);
+        Assert.Equal("Kurulum için boş bir OLD WORLD klasörü seç.", Refusal(foreign));
 
         string other = Marked();
         File.WriteAllText(Path.Combine(other, ".oldworld-install"), "another installer");
-        Assert.Equal("Klasör bu kurulum için oluşturulmamış.",
-            Assert.Throws<IOException>(() => new Setup(other, Path.GetTempPath(), delegate { }, CancellationToken.None).Run()).Message);
+        Assert.Equal("Klasör bu kurulum için oluşturulmamış.", Refusal(other));
 
         string changed = Marked();
         Directory.CreateDirectory(Path.Combine(changed, "Launcher"));
         File.WriteAllText(Path.Combine(changed, "Launcher", "OldWorldLauncher.exe"), "changed");
-        Assert.Contains("Launcher/OldWorldLauncher.exe",
-            Assert.Throws<IOException>(() => new Setup(changed, Path.GetTempPath(), delegate { }, CancellationToken.None).Run()).Message);
+        Assert.Contains("Launcher/OldWorldLauncher.exe", Refusal(changed));
     }
 
     [Fact]
