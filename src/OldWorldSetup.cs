@@ -59,7 +59,7 @@ sealed class Window : Form {
         Font = new Font("Segoe UI", 10); BackColor = ink; ForeColor = text;
         StartPosition = FormStartPosition.CenterScreen; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false;
 
-        var b = new Banner(); b.SetBounds(0, 0, 760, 226);
+        var banner = new Banner(); banner.SetBounds(0, 0, 760, 226);
         var folderLabel = new Label { Text = "Kurulum klasörü", Font = new Font("Georgia", 16), AutoSize = true, ForeColor = text };
         folderLabel.Location = new Point(32, 249);
         var folderLine = new Panel { BackColor = Color.FromArgb(93, 89, 74) };
@@ -88,7 +88,7 @@ sealed class Window : Form {
         disk.Location = new Point(34, 461);
         Style(install, "Kurulumu başlat", true); install.SetBounds(540, 445, 186, 46);
         install.Font = new Font("Segoe UI", 11, FontStyle.Bold);
-        Controls.AddRange(new Control[] { b, folderLabel, folderLine, browse, status, percent, progress, edge, disk, install });
+        Controls.AddRange(new Control[] { banner, folderLabel, folderLine, browse, status, percent, progress, edge, disk, install });
         AcceptButton = install; Shown += delegate { install.Focus(); };
         install.Click += RunOrPause;
         FormClosing += delegate(object sender, FormClosingEventArgs args) {
@@ -110,7 +110,7 @@ sealed class Window : Form {
         // The path is read once on the UI thread because the background job must not touch the
         // TextBox.
         string destination = folder.Text;
-        var progress = new Action<string, int>(UpdateAsync);
+        var progress = new Action<string, int>(ShowProgress);
         // Success sets finished, so the button becomes "Kapat" and the folder controls stay
         // disabled. A pause or an error leaves them enabled and relabels the button for resume or
         // retry. The finally block always clears active, so the next click starts a fresh Setup on
@@ -124,7 +124,7 @@ sealed class Window : Form {
         finally { active.Dispose(); active = null; folder.Enabled = browse.Enabled = !finished; }
     }
 
-    void UpdateAsync(string message, int value) {
+    void ShowProgress(string message, int value) {
         // Setup calls this from the Task.Run worker thread, so the UI update is posted to the UI
         // thread. BeginInvoke does not wait, so the download never blocks on painting.
         BeginInvoke(new Action(delegate {
