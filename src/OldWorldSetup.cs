@@ -107,16 +107,12 @@ sealed class Window : Form {
         if (!System.IO.Path.IsPathRooted(folder.Text)) { status.Text = "Tam bir kurulum yolu seç."; return; }
         folder.Enabled = browse.Enabled = false; install.Text = "Duraklat";
         active = new CancellationTokenSource();
-        // The path is read once on the UI thread because the background job must not touch the
-        // TextBox.
-        string destination = folder.Text;
-        var progress = new Action<string, int>(ShowProgress);
         // Success sets finished, so the button becomes "Kapat" and the folder controls stay
         // disabled. A pause or an error leaves them enabled and relabels the button for resume or
         // retry. The finally block always clears active, so the next click starts a fresh Setup on
         // the same folder.
         try {
-            var job = new Setup(destination, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), progress, active.Token);
+            var job = new Setup(folder.Text, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), ShowProgress, active.Token);
             await Task.Run(() => job.Run());
             install.Text = "Kapat"; finished = true;
         } catch (OperationCanceledException) { status.Text = "Duraklatıldı. İndirilen parçalar saklandı."; install.Text = "Devam et"; }
